@@ -1,0 +1,29 @@
+using System;
+using Microsoft.Win32;
+using System.Security.Principal;
+using System.Security.AccessControl;
+
+namespace _3dSolarSystemUpdaterN
+{
+    class Version
+    {
+        public static Single VersionContent
+        {
+            get
+            {
+                Single versioncontent = 0;
+
+                string hkey = @"HKEY_CURRENT_USER";
+                string key = @"SOFTWARE\AllaDex\3dSolarSystem";
+                string hkeypath = hkey + @"\" + key;
+
+                int majorVersion = (int)Registry.GetValue(hkeypath, @"MajorVersion", 0);
+                int minorVersion = (int)Registry.GetValue(hkeypath, @"MinorVersion", 0);
+
+                versioncontent = ((Single)majorVersion) + (((Single)minorVersion)/10000.0f);
+
+                return versioncontent;
+            }
+        }
+    }
+}
