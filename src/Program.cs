@@ -177,7 +177,7 @@ namespace _3dSolarSystemUpdaterN
                         log.ErrorIf(ts, "****Exception:\n{0}\n", ex.ToString());
                     }
                 }
-                result = versioncontent > VERSIONCONTENT;
+                result = versioncontent > Math.Round(VERSIONCONTENT, 4);
                 log.WarnIf(ts, "if( versionContent({0}) > runningVersionContent({1}) ) : {2}", versioncontent, VERSIONCONTENT, result);
             }
 
