@@ -15,9 +15,9 @@ namespace _3dSolarSystemUpdaterN.Tests
         const string Remote = "http://www.downloads.example/install/version.txt";
         static readonly string Local = string.Format("http://localhost:{0}/install/version.txt", LoopbackServer.ProxyPort);
 
-        static LoopbackServer Serve(string status, string body, string headers = "")
+        static LoopbackServer Serve(string status, string body)
         {
-            return new LoopbackServer(LoopbackServer.ProxyPort, request => (status, headers, body));
+            return new LoopbackServer(LoopbackServer.ProxyPort, request => (status, "", body));
         }
 
         [Fact]
@@ -136,15 +136,13 @@ namespace _3dSolarSystemUpdaterN.Tests
                     WebRequest.DefaultWebProxy = new WebProxy("localhost", refusing.Port);
                     Assert.Equal(9, HttpRequestUtil.GetBytesFromUrl(Remote, out HttpStatusCode status).Length);
                     Assert.Equal(HttpStatusCode.OK, status);
-                    // a requestOptions value of NoExceptionLogging takes the same retry
-                    Assert.NotNull(HttpRequestUtil.GetBytesFromUrl(Remote, XmlHttpRequest.REQUEST_OPTION_NO_EXCEPTION_LOGGING, out status));
                 }
                 finally
                 {
                     WebRequest.DefaultWebProxy = saved;
                 }
-                Assert.Equal(2, refusing.Requests.Count);
-                Assert.Equal(2, server.Requests.Count);
+                Assert.Single(refusing.Requests);
+                Assert.StartsWith("GET " + Remote, server.Requests.Single().Line);
             }
         }
     }

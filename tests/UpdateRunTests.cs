@@ -50,8 +50,8 @@ namespace _3dSolarSystemUpdaterN.Tests
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process process = Process.Start(start))
             {
-                Assert.True(process.WaitForExit(60000));
                 string errors = process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
                 Assert.True(process.ExitCode == 0, program + " " + arguments + ": " + errors);
             }
         }
