@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Text;
 using Xunit;
 
 #pragma warning disable CS0618 // XmlHttpRequest's wrappers are obsolete, and tested all the same
@@ -91,7 +90,7 @@ namespace _3dSolarSystemUpdaterN.Tests
         {
             using (Serve("200 OK", "\u00ff\u0000installer"))
             {
-                byte[] expected = Encoding.GetEncoding(28591).GetBytes("\u00ff\u0000installer");
+                byte[] expected = LoopbackServer.Latin1.GetBytes("\u00ff\u0000installer");
                 Assert.Equal(expected, HttpRequestUtil.GetBytesFromUrl(Local));
                 Assert.Equal(expected, HttpRequestUtil.GetBytesFromUrl(Local, out HttpStatusCode status));
                 Assert.Equal(HttpStatusCode.OK, status);

@@ -26,7 +26,8 @@ namespace _3dSolarSystemUpdaterN.Tests
         }
 
         public static readonly int ProxyPort = int.Parse(ConfigurationManager.AppSettings["proxyPortNumber"]);
-        static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+        // one byte a char: the bodies that the tests give are the bytes that are sent
+        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         public readonly List<Request> Requests = new List<Request>();
         readonly TcpListener listener;

@@ -64,7 +64,7 @@ namespace _3dSolarSystemUpdaterN.Tests
             // the program joins its paths with a backslash, as on Windows; MONO_IOMAP maps it
             string installer = publicFolder + @"\setup.exe";
             string batchFile = publicFolder + @"\3dsolar.bat";
-            Assert.Equal(Installer, File.ReadAllText(Path.Combine(publicFolder, "setup.exe"), System.Text.Encoding.GetEncoding(28591)));
+            Assert.Equal(Installer, File.ReadAllText(Path.Combine(publicFolder, "setup.exe"), LoopbackServer.Latin1));
             Assert.Equal(new[] { installer, "DEL " + installer, "(goto) 2>nul & del \"%~f0\"" }, File.ReadAllLines(Path.Combine(publicFolder, "3dsolar.bat")));
             Assert.Contains("<value name=\"3dsolar\"\ntype=\"string\">" + batchFile + "</value>", File.ReadAllText(RunOnce));
         }
