@@ -390,8 +390,18 @@ namespace _3dSolarSystemUpdaterN
                 Stream resultStream = response.GetResponseStream();
                 using (var reader = new BinaryReader(resultStream))
                 {
-                    //a int amount is expected, but the response.ContentLength returns a long
-                    bytes = reader.ReadBytes((int)response.ContentLength);
+                    //a int amount is expected, but the response.ContentLength returns a long, and -1
+                    //when the server sends no length (a chunked response): then read to the end
+                    if (response.ContentLength < 0)
+                    {
+                        var all = new MemoryStream();
+                        resultStream.CopyTo(all);
+                        bytes = all.ToArray();
+                    }
+                    else
+                    {
+                        bytes = reader.ReadBytes((int)response.ContentLength);
+                    }
                 }
 
                 // The status code comes from whichever response was read, which is the proxy
@@ -515,8 +525,18 @@ namespace _3dSolarSystemUpdaterN
                 Stream resultStream = response.GetResponseStream();
                 using (var reader = new BinaryReader(resultStream))
                 {
-                    //a int amount is expected, but the response.ContentLength returns a long
-                    bytes = reader.ReadBytes((int)response.ContentLength);
+                    //a int amount is expected, but the response.ContentLength returns a long, and -1
+                    //when the server sends no length (a chunked response): then read to the end
+                    if (response.ContentLength < 0)
+                    {
+                        var all = new MemoryStream();
+                        resultStream.CopyTo(all);
+                        bytes = all.ToArray();
+                    }
+                    else
+                    {
+                        bytes = reader.ReadBytes((int)response.ContentLength);
+                    }
                 }
 
                 response.Close();

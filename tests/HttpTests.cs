@@ -99,6 +99,18 @@ namespace _3dSolarSystemUpdaterN.Tests
         }
 
         [Fact]
+        public void DownloadsOfAChunkedResponseWithNoLength()
+        {
+            using (new LoopbackServer(LoopbackServer.ProxyPort, request => ("200 OK", "Transfer-Encoding: chunked\r\n", "9\r\ninstaller\r\n0\r\n\r\n")))
+            {
+                byte[] expected = LoopbackServer.Latin1.GetBytes("installer");
+                Assert.Equal(expected, HttpRequestUtil.GetBytesFromUrl(Local, out HttpStatusCode status));
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Equal(expected, HttpRequestUtil.GetBytesFromUrl2(Local));
+            }
+        }
+
+        [Fact]
         public void DownloadsOfAMissingFile()
         {
             using (Serve("404 Not Found", "missing"))

@@ -67,8 +67,10 @@ namespace _3dSolarSystemUpdaterN.Tests
                             Requests.Add(request);
                         }
                         var reply = handler(request);
-                        byte[] bytes = Latin1.GetBytes(string.Format("HTTP/1.1 {0}\r\nContent-Length: {1}\r\nConnection: close\r\n{2}\r\n{3}",
-                            reply.Status, reply.Body.Length, reply.Headers, reply.Body));
+                        // a chunked reply's body comes chunked from the handler, and has no length
+                        string contentLength = reply.Headers.Contains("Transfer-Encoding: chunked") ? "" : "Content-Length: " + reply.Body.Length + "\r\n";
+                        byte[] bytes = Latin1.GetBytes(string.Format("HTTP/1.1 {0}\r\n{1}Connection: close\r\n{2}\r\n{3}",
+                            reply.Status, contentLength, reply.Headers, reply.Body));
                         stream.Write(bytes, 0, bytes.Length);
                     }
                 }
