@@ -32,7 +32,7 @@ namespace _3dSolarSystemUpdaterN
             req = (HttpWebRequest)WebRequest.Create(urlString);
             try
             {
-                byte[] outBytes = System.Text.Encoding.ASCII.GetBytes(xmlContent);
+                byte[] outBytes = System.Text.Encoding.UTF8.GetBytes(xmlContent);
                 req.Method = "POST";
                 req.ContentLength = outBytes.Length;
                 req.ContentType = "text/xml; encoding='utf-8'";

@@ -72,6 +72,9 @@ namespace _3dSolarSystemUpdaterN.Tests
                 Assert.Equal("<ok/>", XmlHttpRequest.send(Local, "<check/>"));
                 Assert.Equal("POST /install/version.txt HTTP/1.1", server.Requests[0].Line);
                 Assert.Equal("<check/>", server.Requests[0].Body);
+                // the body is declared as utf-8, and sent so
+                HttpRequestUtil.Send(Local, "<check>Zürich</check>");
+                Assert.Equal(LoopbackServer.Latin1.GetString(System.Text.Encoding.UTF8.GetBytes("<check>Zürich</check>")), server.Requests[2].Body);
             }
         }
 
