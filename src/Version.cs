@@ -17,8 +17,9 @@ namespace _3dSolarSystemUpdaterN
                 string key = @"SOFTWARE\AllaDex\3dSolarSystem";
                 string hkeypath = hkey + @"\" + key;
 
-                int majorVersion = (int)Registry.GetValue(hkeypath, @"MajorVersion", 0);
-                int minorVersion = (int)Registry.GetValue(hkeypath, @"MinorVersion", 0);
+                // GetValue gives null, not the default, when the key itself is missing (nothing installed).
+                int majorVersion = (int)(Registry.GetValue(hkeypath, @"MajorVersion", 0) ?? 0);
+                int minorVersion = (int)(Registry.GetValue(hkeypath, @"MinorVersion", 0) ?? 0);
 
                 versioncontent = ((Single)majorVersion) + (((Single)minorVersion)/10000.0f);
 
