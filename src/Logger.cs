@@ -509,7 +509,7 @@ namespace _3dSolarSystemUpdaterN
 
                 Match match = Regex.Match(message, @"\:Ln[0123456789]*\:");
 
-                if (match.Index > 0)
+                if (match.Success)
                 {
                     message = ReplaceFileLineMethod(message);
                 }

@@ -73,7 +73,7 @@ namespace _3dSolarSystemUpdaterN
             bool result = false;
             try
             {
-                using (Stream destination = File.OpenWrite(filename))
+                using (Stream destination = File.Create(filename))
                 {
                     destination.Write(installer, 0, installer.Length);
                 }
@@ -98,9 +98,9 @@ namespace _3dSolarSystemUpdaterN
                     if (done)
                     {
                         log.WarnIf(ts, @"RunOnce key set");
+                        result = true;
                     }
                 }
-                result = true;
             }
             catch (Exception ex)
             {
