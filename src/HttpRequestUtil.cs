@@ -57,11 +57,7 @@ namespace _3dSolarSystemUpdaterN
             }
             catch (System.Net.WebException Ex)
             {
-                // An error status comes with its own response, which holds its connection until it is closed.
-                if (Ex.Response != null)
-                {
-                    Ex.Response.Close();
-                }
+                CloseErrorResponse(Ex);
                 // Callers receive a plain Exception that carries only the message. The original
                 // exception type and its stack trace are not passed on.
                 throw new Exception(Ex.Message);
@@ -189,20 +185,12 @@ namespace _3dSolarSystemUpdaterN
                     //this exception should not ocurre - since it follows the NON FORBIDDEN Branch (only catch one)
                     catch (Exception unexpected22)
                     {
-                        // A retry that fails with an error status holds its response's connection too.
-                        if (unexpected22 is WebException && ((WebException)unexpected22).Response != null)
-                        {
-                            ((WebException)unexpected22).Response.Close();
-                        }
+                        CloseErrorResponse(unexpected22);
                         log.Log(TraceLevel.Error, "<EXCEPTION type='UNEXPECTED'>\n\n{0}\n\n</EXCEPTION>",
                              unexpected22.ToString());
                     }
                 }
-                // The error response holds its connection until it is closed.
-                if (wResponse != null)
-                {
-                    wResponse.Close();
-                }
+                CloseErrorResponse(wex);
             }
             catch (Exception unexpected)
             {
@@ -373,11 +361,7 @@ namespace _3dSolarSystemUpdaterN
                     }
                     catch (Exception unexpected22)
                     {
-                        // A retry that fails with an error status holds its response's connection too.
-                        if (unexpected22 is WebException && ((WebException)unexpected22).Response != null)
-                        {
-                            ((WebException)unexpected22).Response.Close();
-                        }
+                        CloseErrorResponse(unexpected22);
                         // A failed retry leaves response null. The caller then gets null bytes and
                         // statusCode Unused.
                         if ((requestOptions & (int)XmlHttpRequest.RequestOptions.NoExceptionLogging) == 0)
@@ -396,11 +380,7 @@ namespace _3dSolarSystemUpdaterN
                         log.LogIf(myTraceSwitch, TraceLevel.Error, "<WEBEXCEPTION type='UNEXPECTED' retrying='FALSE'>\n{0}\n{1}\n</WEBEXCEPTION>", d, wex.ToString());
                     }
                 }
-                // The error response holds its connection until it is closed.
-                if (wResponse != null)
-                {
-                    wResponse.Close();
-                }
+                CloseErrorResponse(wex);
             }
             catch (Exception unexpected)
             {
@@ -499,11 +479,7 @@ namespace _3dSolarSystemUpdaterN
                 //3) use a remote server that doesn't have credentials
                 //That means the is a good general case, so log the exception
                 log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='expected' retrying='true' with='DefaultCredentials'>\n\n{0}\n\n{1}\n\n</WEBEXCEPTION>", d, expected.ToString());
-                // The error response holds its connection until it is closed.
-                if (expected.Response != null)
-                {
-                    expected.Response.Close();
-                }
+                CloseErrorResponse(expected);
 
                 //try again with proxy username, password = window default credentials
                 request = (HttpWebRequest)WebRequest.Create(d);
@@ -536,11 +512,7 @@ namespace _3dSolarSystemUpdaterN
                 }
                 catch (Exception unexpected22)
                 {
-                    // A retry that fails with an error status holds its response's connection too.
-                    if (unexpected22 is WebException && ((WebException)unexpected22).Response != null)
-                    {
-                        ((WebException)unexpected22).Response.Close();
-                    }
+                    CloseErrorResponse(unexpected22);
                     log.Log(TraceLevel.Error, "<EXCEPTION type='UNEXPECTED'>\n\n{0}\n\n</EXCEPTION>",
                          unexpected22.ToString());
                 }
@@ -578,6 +550,18 @@ namespace _3dSolarSystemUpdaterN
             }
 
             return bytes;
+        }
+
+        /// <summary>
+        /// An error status comes with its own response, which holds its connection until it is closed.
+        /// </summary>
+        private static void CloseErrorResponse(Exception ex)
+        {
+            WebException wex = ex as WebException;
+            if (wex != null && wex.Response != null)
+            {
+                wex.Response.Close();
+            }
         }
     }
 }
