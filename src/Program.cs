@@ -30,7 +30,7 @@ namespace _3dSolarSystemUpdaterN
 
             if (newVersionAvailable)
             {
-                bool done = GetInstaller(installerSize, url);
+                GetInstaller(installerSize, url);
             }
         }
 
@@ -151,7 +151,7 @@ namespace _3dSolarSystemUpdaterN
             downloadSize = 0;
             url = string.Empty;
             double versioncontent = 0.0;
-            Single VERSIONCONTENT = Version.VersionContent;
+            Single runningVersionContent = Version.VersionContent;
 
             if (!string.IsNullOrEmpty(versionTxt))
             {
@@ -162,9 +162,9 @@ namespace _3dSolarSystemUpdaterN
                     try
                     {
                         string val = m.Groups["version"].Value.Trim();
-                        bool bled = double.TryParse(val, out versioncontent);
+                        double.TryParse(val, out versioncontent);
                         val = m.Groups["size"].Value.Trim();
-                        bool sled = int.TryParse(val, out downloadSize);
+                        int.TryParse(val, out downloadSize);
 
                         url = m.Groups["filename"].Value.Trim();
 
@@ -177,11 +177,11 @@ namespace _3dSolarSystemUpdaterN
                         log.ErrorIf(ts, "****Exception:\n{0}\n", ex.ToString());
                     }
                 }
-                result = versioncontent > Math.Round(VERSIONCONTENT, 4);
-                log.WarnIf(ts, "if( versionContent({0}) > runningVersionContent({1}) ) : {2}", versioncontent, VERSIONCONTENT, result);
+                result = versioncontent > Math.Round(runningVersionContent, 4);
+                log.WarnIf(ts, "if( versionContent({0}) > runningVersionContent({1}) ) : {2}", versioncontent, runningVersionContent, result);
             }
 
-            log.DebugIf(ts, "versioncontent={0};\t downloadSize={1};\t url='{2}';\t result={3};\t VERSIONCONTENT={4};", versioncontent, downloadSize, url, result, VERSIONCONTENT);
+            log.DebugIf(ts, "versioncontent={0};\t downloadSize={1};\t url='{2}';\t result={3};\t VERSIONCONTENT={4};", versioncontent, downloadSize, url, result, runningVersionContent);
             log.InfoIf(ts, "downloadSize={0}", downloadSize);
             log.InfoIf(ts, "url='{0}'", url);
 
