@@ -11,8 +11,6 @@ namespace _3dSolarSystemUpdaterN
         {
             get
             {
-                Single versioncontent = 0;
-
                 string hkey = @"HKEY_CURRENT_USER";
                 string key = @"SOFTWARE\AllaDex\3dSolarSystem";
                 string hkeypath = hkey + @"\" + key;
@@ -21,9 +19,7 @@ namespace _3dSolarSystemUpdaterN
                 int majorVersion = (int)(Registry.GetValue(hkeypath, @"MajorVersion", 0) ?? 0);
                 int minorVersion = (int)(Registry.GetValue(hkeypath, @"MinorVersion", 0) ?? 0);
 
-                versioncontent = ((Single)majorVersion) + (((Single)minorVersion)/10000.0f);
-
-                return versioncontent;
+                return majorVersion + minorVersion / 10000.0f;
             }
         }
     }
