@@ -98,11 +98,11 @@ namespace _3dSolarSystemUpdaterN
             string returnResult = string.Empty;
             HttpWebResponse response = null;
             HttpWebRequest request = null;
-            Uri d = null;
+            Uri uri = null;
 
-            Uri.TryCreate(documentUri, UriKind.Absolute, out d);
+            Uri.TryCreate(documentUri, UriKind.Absolute, out uri);
 
-            request = (HttpWebRequest)WebRequest.Create(d);
+            request = (HttpWebRequest)WebRequest.Create(uri);
 
             request.Method = "GET";
             // Credentials are attached only when a user name is given. An empty or null user name
@@ -133,13 +133,13 @@ namespace _3dSolarSystemUpdaterN
                         var reader = new StreamReader(dataStream);
                         returnResult = reader.ReadToEnd();
                     }
-                    catch (Exception expected2)
+                    catch (Exception readFailure)
                     {
                         log.Log(TraceLevel.Error, "<EXCEPTION type='UNEXPECTED'>\n\n{0}\n\n</EXCEPTION>",
-                             expected2.ToString());
+                             readFailure.ToString());
                     }
                     // Logs whatever was read, which is empty if reading the 403 body failed.
-                    log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='Forbidden' retrying='false' url='{0}'>{1}</WEBEXCEPTION>", d, returnResult);
+                    log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='Forbidden' retrying='false' url='{0}'>{1}</WEBEXCEPTION>", uri, returnResult);
                 }
                 else
                 {
@@ -148,9 +148,9 @@ namespace _3dSolarSystemUpdaterN
                     //2) use the proxy with credentials
                     //3) use a remote server that doesn't have credentials
                     //That means the is a good general case, so log the exception
-                    log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='expected' retrying='true' with='DefaultCredentials'>\n\n{0}\n\n{1}\n\n</WEBEXCEPTION>", d, wex.ToString());
+                    log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='expected' retrying='true' with='DefaultCredentials'>\n\n{0}\n\n{1}\n\n</WEBEXCEPTION>", uri, wex.ToString());
                     //try again with proxy username, password = window default credentials
-                    request = (HttpWebRequest)WebRequest.Create(d);
+                    request = (HttpWebRequest)WebRequest.Create(uri);
 
                     request.Method = "GET";
                     request.PreAuthenticate = string.IsNullOrEmpty(username) ? false : true;
@@ -183,11 +183,11 @@ namespace _3dSolarSystemUpdaterN
                         response = (HttpWebResponse)request.GetResponse();
                     }
                     //this exception should not ocurre - since it follows the NON FORBIDDEN Branch (only catch one)
-                    catch (Exception unexpected22)
+                    catch (Exception retryFailure)
                     {
-                        CloseErrorResponse(unexpected22);
+                        CloseErrorResponse(retryFailure);
                         log.Log(TraceLevel.Error, "<EXCEPTION type='UNEXPECTED'>\n\n{0}\n\n</EXCEPTION>",
-                             unexpected22.ToString());
+                             retryFailure.ToString());
                     }
                 }
                 CloseErrorResponse(wex);
@@ -228,13 +228,13 @@ namespace _3dSolarSystemUpdaterN
         {
             byte[] bytes = null;
 
-            Uri u = new Uri(url, UriKind.Absolute);
+            Uri uri = new Uri(url, UriKind.Absolute);
             // Any exception from the first download triggers the retry, not just proxy errors.
             using (WebClient webClient = new WebClient())
             {
                 try
                 {
-                    bytes = webClient.DownloadData(u);
+                    bytes = webClient.DownloadData(uri);
                 }
                 catch
                 {
@@ -250,7 +250,7 @@ namespace _3dSolarSystemUpdaterN
                     wp.Credentials = CredentialCache.DefaultCredentials;
                     // Set on the same WebClient, so the retry reuses its headers and settings.
                     webClient.Proxy = wp;
-                    bytes = webClient.DownloadData(u);
+                    bytes = webClient.DownloadData(uri);
                 }
             }
 
@@ -292,14 +292,14 @@ namespace _3dSolarSystemUpdaterN
 
             HttpWebResponse response = null;
             HttpWebRequest request = null;
-            Uri d = null;
+            Uri uri = null;
 
-            Uri.TryCreate(url, UriKind.Absolute, out d);
+            Uri.TryCreate(url, UriKind.Absolute, out uri);
             // Unused stands for "no response received". It stays that way unless a response is
             // actually read.
             statusCode = HttpStatusCode.Unused;
 
-            request = (HttpWebRequest)WebRequest.Create(d);
+            request = (HttpWebRequest)WebRequest.Create(uri);
 
             request.Method = "GET";
             request.PreAuthenticate = string.IsNullOrEmpty(username) ? false : true;
@@ -331,10 +331,10 @@ namespace _3dSolarSystemUpdaterN
                         //2) use the proxy with credentials
                         //3) use a remote server that doesn't have credentials
                         //That means the is a good general case, so log the exception
-                        log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='expected' retrying='true' with='DefaultCredentials'>\n\n{0}\n\n{1}\n\n</WEBEXCEPTION>", d, wex.ToString());
+                        log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='expected' retrying='true' with='DefaultCredentials'>\n\n{0}\n\n{1}\n\n</WEBEXCEPTION>", uri, wex.ToString());
                     }
                     //try again with proxy username, password = window default credentials
-                    request = (HttpWebRequest)WebRequest.Create(d);
+                    request = (HttpWebRequest)WebRequest.Create(uri);
 
                     request.Method = "GET";
                     request.PreAuthenticate = string.IsNullOrEmpty(username) ? false : true;
@@ -359,15 +359,15 @@ namespace _3dSolarSystemUpdaterN
                     {
                         response = (HttpWebResponse)request.GetResponse();
                     }
-                    catch (Exception unexpected22)
+                    catch (Exception retryFailure)
                     {
-                        CloseErrorResponse(unexpected22);
+                        CloseErrorResponse(retryFailure);
                         // A failed retry leaves response null. The caller then gets null bytes and
                         // statusCode Unused.
                         if ((requestOptions & (int)XmlHttpRequest.RequestOptions.NoExceptionLogging) == 0)
                         {
                             log.Log(TraceLevel.Error, "<EXCEPTION type='UNEXPECTED'>\n\n{0}\n\n</EXCEPTION>",
-                                 unexpected22.ToString());
+                                 retryFailure.ToString());
                         }
                     }
                 }
@@ -377,7 +377,7 @@ namespace _3dSolarSystemUpdaterN
                     // flag.
                     if ((requestOptions & (int)XmlHttpRequest.RequestOptions.NoExceptionLogging) == 0)
                     {
-                        log.LogIf(myTraceSwitch, TraceLevel.Error, "<WEBEXCEPTION type='UNEXPECTED' retrying='FALSE'>\n{0}\n{1}\n</WEBEXCEPTION>", d, wex.ToString());
+                        log.LogIf(myTraceSwitch, TraceLevel.Error, "<WEBEXCEPTION type='UNEXPECTED' retrying='FALSE'>\n{0}\n{1}\n</WEBEXCEPTION>", uri, wex.ToString());
                     }
                 }
                 CloseErrorResponse(wex);
@@ -434,14 +434,14 @@ namespace _3dSolarSystemUpdaterN
             var password = string.Empty;
             HttpWebResponse response = null;
             HttpWebRequest request = null;
-            Uri d = null;
+            Uri uri = null;
 
             // Setup failures are logged and the method carries on with the next block.
             try
             {
-                Uri.TryCreate(url, UriKind.Absolute, out d);
+                Uri.TryCreate(url, UriKind.Absolute, out uri);
 
-                request = (HttpWebRequest)WebRequest.Create(d);
+                request = (HttpWebRequest)WebRequest.Create(uri);
 
                 request.Method = "GET";
                 // Authenticates to the target server as the Windows user running the process.
@@ -460,7 +460,7 @@ namespace _3dSolarSystemUpdaterN
             catch (Exception unexpected)
             {
                 //here likely exceptions include IO and argument exceptions
-                log.LogIf(myTraceSwitch, TraceLevel.Error, "<EXCEPTION>\n\n{0}\n\n{1}\n\n</EXCEPTION>", d, unexpected.ToString());
+                log.LogIf(myTraceSwitch, TraceLevel.Error, "<EXCEPTION>\n\n{0}\n\n{1}\n\n</EXCEPTION>", uri, unexpected.ToString());
             }
 
             try
@@ -478,11 +478,11 @@ namespace _3dSolarSystemUpdaterN
                 //2) use the proxy with credentials
                 //3) use a remote server that doesn't have credentials
                 //That means the is a good general case, so log the exception
-                log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='expected' retrying='true' with='DefaultCredentials'>\n\n{0}\n\n{1}\n\n</WEBEXCEPTION>", d, expected.ToString());
+                log.LogIf(myTraceSwitch, TraceLevel.Warning, "<WEBEXCEPTION type='expected' retrying='true' with='DefaultCredentials'>\n\n{0}\n\n{1}\n\n</WEBEXCEPTION>", uri, expected.ToString());
                 CloseErrorResponse(expected);
 
                 //try again with proxy username, password = window default credentials
-                request = (HttpWebRequest)WebRequest.Create(d);
+                request = (HttpWebRequest)WebRequest.Create(uri);
 
                 request.Method = "GET";
                 // Both strings are empty here, so the retry sends no server credentials and relies
@@ -510,11 +510,11 @@ namespace _3dSolarSystemUpdaterN
                     // If this attempt also fails, the method returns null.
                     response = (HttpWebResponse)request.GetResponse();
                 }
-                catch (Exception unexpected22)
+                catch (Exception retryFailure)
                 {
-                    CloseErrorResponse(unexpected22);
+                    CloseErrorResponse(retryFailure);
                     log.Log(TraceLevel.Error, "<EXCEPTION type='UNEXPECTED'>\n\n{0}\n\n</EXCEPTION>",
-                         unexpected22.ToString());
+                         retryFailure.ToString());
                 }
             }
             catch (Exception unexpected)
