@@ -107,7 +107,7 @@ namespace _3dSolarSystemUpdaterN
             request.Method = "GET";
             // Credentials are attached only when a user name is given. An empty or null user name
             // sends the request anonymously, even if a password is set.
-            request.PreAuthenticate = string.IsNullOrEmpty(username) ? false : true;
+            request.PreAuthenticate = !string.IsNullOrEmpty(username);
 
             if (request.PreAuthenticate)
             {
@@ -153,7 +153,7 @@ namespace _3dSolarSystemUpdaterN
                     request = (HttpWebRequest)WebRequest.Create(uri);
 
                     request.Method = "GET";
-                    request.PreAuthenticate = string.IsNullOrEmpty(username) ? false : true;
+                    request.PreAuthenticate = !string.IsNullOrEmpty(username);
 
                     if (request.PreAuthenticate)
                     {
@@ -166,7 +166,7 @@ namespace _3dSolarSystemUpdaterN
                     string proxyUrl = ConfigurationManager.AppSettings["proxyUrl"];
                     string proxyPortString = ConfigurationManager.AppSettings["proxyPortNumber"];
                     int proxyPortNumber = -1;
-                    bool parseSucceeded = Int32.TryParse(proxyPortString, out proxyPortNumber);
+                    Int32.TryParse(proxyPortString, out proxyPortNumber);
 
                     IWebProxy targetProxy = new WebProxy(proxyUrl, proxyPortNumber);
                     // DefaultCredentials are the Windows credentials of the account running the
@@ -302,7 +302,7 @@ namespace _3dSolarSystemUpdaterN
             request = (HttpWebRequest)WebRequest.Create(uri);
 
             request.Method = "GET";
-            request.PreAuthenticate = string.IsNullOrEmpty(username) ? false : true;
+            request.PreAuthenticate = !string.IsNullOrEmpty(username);
 
             if (request.PreAuthenticate)
             {
@@ -337,7 +337,7 @@ namespace _3dSolarSystemUpdaterN
                     request = (HttpWebRequest)WebRequest.Create(uri);
 
                     request.Method = "GET";
-                    request.PreAuthenticate = string.IsNullOrEmpty(username) ? false : true;
+                    request.PreAuthenticate = !string.IsNullOrEmpty(username);
 
                     if (request.PreAuthenticate)
                     {
@@ -348,7 +348,7 @@ namespace _3dSolarSystemUpdaterN
                     string proxyUrl = ConfigurationManager.AppSettings["proxyUrl"];
                     string proxyPortString = ConfigurationManager.AppSettings["proxyPortNumber"];
                     int proxyPortNumber = -1;
-                    bool parseSucceeded = Int32.TryParse(proxyPortString, out proxyPortNumber);
+                    Int32.TryParse(proxyPortString, out proxyPortNumber);
 
                     IWebProxy targetProxy = new WebProxy(proxyUrl, proxyPortNumber);
                     targetProxy.Credentials = CredentialCache.DefaultCredentials;
@@ -487,7 +487,7 @@ namespace _3dSolarSystemUpdaterN
                 request.Method = "GET";
                 // Both strings are empty here, so the retry sends no server credentials and relies
                 // only on proxy authentication.
-                request.PreAuthenticate = string.IsNullOrEmpty(username) ? false : true;
+                request.PreAuthenticate = !string.IsNullOrEmpty(username);
 
                 if (request.PreAuthenticate)
                 {
@@ -498,7 +498,7 @@ namespace _3dSolarSystemUpdaterN
                 string proxyUrl = ConfigurationManager.AppSettings["proxyUrl"];
                 string proxyPortString = ConfigurationManager.AppSettings["proxyPortNumber"];
                 int proxyPortNumber = -1;
-                bool parseSucceeded = Int32.TryParse(proxyPortString, out proxyPortNumber);
+                Int32.TryParse(proxyPortString, out proxyPortNumber);
 
                 IWebProxy targetProxy = new WebProxy(proxyUrl, proxyPortNumber);
                 targetProxy.Credentials = CredentialCache.DefaultCredentials;
