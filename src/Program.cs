@@ -1,9 +1,7 @@
 using System;
 using System.Text;
-using log4net;
 using Microsoft.Win32;
 using System.Reflection;
-using _3dSolarSystemUpdaterN;
 using System.IO;
 using System.Diagnostics;
 using System.Text.RegularExpressions;

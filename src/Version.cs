@@ -1,7 +1,5 @@
 using System;
 using Microsoft.Win32;
-using System.Security.Principal;
-using System.Security.AccessControl;
 
 namespace _3dSolarSystemUpdaterN
 {

@@ -1,13 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
-using System.Web;
-using System.Security.Principal;
-using System.Diagnostics.CodeAnalysis;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows;
-using System.Net.NetworkInformation;
-using System.Xml.Schema;
 
 namespace _3dSolarSystemUpdaterN
 {
