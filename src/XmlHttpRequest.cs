@@ -13,7 +13,7 @@ namespace _3dSolarSystemUpdaterN
         /// <summary>
         /// Same value as RequestOptions.NoExceptionLogging, for callers that pass a plain number.
         /// </summary>
-        public const int REQUEST_OPTION_NO_EXCEPTION_LOGGING = 1;
+        public const int REQUEST_OPTION_NO_EXCEPTION_LOGGING = (int)RequestOptions.NoExceptionLogging;
 
         static TraceSwitch myTraceSwitch = new TraceSwitch("HttpRequest", "", TraceLevel.Warning.ToString());
         private static Logger log = new Logger(MethodBase.GetCurrentMethod().DeclaringType);
