@@ -68,8 +68,7 @@ namespace _3dSolarSystemUpdaterN
             }
             else
             {
-                StackFrame frame = trace.GetFrame(depth);
-                frame = GetNonLoggerFrame(trace, depth, out filePath);
+                StackFrame frame = GetNonLoggerFrame(trace, depth, out filePath);
                 if (filePath == null)
                 {
                     for (int i = 0; i < trace.FrameCount; i++)
@@ -263,17 +262,16 @@ namespace _3dSolarSystemUpdaterN
             if (!(traceSwitch.Level < Level))
             {
                 string message = string.Empty;
-                string final = string.Empty;
 
                 try
                 {
                     if (args != null)
                     {
-                        final = message = string.Format(format, args);
+                        message = string.Format(format, args);
                     }
                     else
                     {
-                        final = message = format;
+                        message = format;
                     }
                 }
                 catch (Exception ex)
@@ -282,7 +280,7 @@ namespace _3dSolarSystemUpdaterN
                     this.LogIf(traceSwitch, System.Diagnostics.TraceLevel.Error, "\n{0}\n\n", ex.ToString());
                 }
 
-                final = string.Format("{0}:{1};\t>{2}\t{3}", traceSwitch.DisplayName, (int)traceSwitch.Level, GetFileLineMethod(), message);
+                string final = string.Format("{0}:{1};\t>{2}\t{3}", traceSwitch.DisplayName, (int)traceSwitch.Level, GetFileLineMethod(), message);
 
                 System.Diagnostics.Debug.WriteLine(string.Format("{0:mm:ss.fff} \t{1}", DateTime.Now, final));
 
@@ -417,7 +415,6 @@ namespace _3dSolarSystemUpdaterN
         public void ResponseWrite(string format, params object[] args)
         {
             string text = string.Empty;
-            string final = string.Empty;
             int depth = 3;
 
             // Response.Write chokes on null. Replace nulls with NULL_DISPLAY_STRING
@@ -429,7 +426,7 @@ namespace _3dSolarSystemUpdaterN
 
             try
             {
-                final = text = string.Format(format, args);
+                text = string.Format(format, args);
             }
             catch (Exception ex)
             {
